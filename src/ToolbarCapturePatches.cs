@@ -49,7 +49,7 @@ internal static class ToolbarCapturePatches
             throw new TypeLoadException($"{ToolbarHudTypeName} was not found.");
         }
 
-        var harmony = new Harmony("com.examplemodder.neklite.toolbar-capture");
+        var harmony = new Harmony(ModConstants.HarmonyId);
         // Methods are matched by name and parameter count; when several overloads share a count,
         // the first one returned by reflection is used.
         PatchMethod(harmony, FindMethod(hudType, "AddMainMenuButton", 5), nameof(OnMainMenuButtonAdded));
