@@ -40,15 +40,10 @@ public sealed class KbBinding
 
 public sealed class KbResolution
 {
-    public KbResolution(string effective, bool isPlayerSet)
-    {
-        Effective = effective;
-        IsPlayerSet = isPlayerSet;
-    }
+    public KbResolution(string effective) => Effective = effective;
 
     /// <summary>The player's combo, else the binding's default.</summary>
     public string Effective { get; }
-    public bool IsPlayerSet { get; }
 }
 
 /// <summary>One mod's page: its bindings in order and the combos the player chose.</summary>
@@ -77,8 +72,6 @@ public static class KeybindFrameworkApi
     /// <summary>Raised when a page is registered and when the player rebinds a key.</summary>
     public static event Action? RegistryChanged;
 
-    public static IEnumerable<string> RegistryIds => s_registrations.Keys.ToArray();
-
     public static bool IsModRegistered(string registryId) => s_registrations.ContainsKey(registryId);
 
     public static KbRegistration? GetRegistration(string registryId) =>
@@ -98,8 +91,8 @@ public static class KeybindFrameworkApi
     {
         if (Find(registryId, id) is not { } found) { return null; }
         return found.Registration.PlayerCombos.TryGetValue(id, out var combos)
-            ? new KbResolution(combos.Primary, true)
-            : new KbResolution(found.Binding.DefaultCombo, false);
+            ? new KbResolution(combos.Primary)
+            : new KbResolution(found.Binding.DefaultCombo);
     }
 
     public static string? GetComboSecondary(string registryId, string id)

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Mafi.Collections;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Unity;
@@ -181,7 +180,7 @@ public sealed class GameHost
             case "photo": m_inputMgr.ActivateNewController(m_photoMode); break;
             case "space": m_inputMgr.ActivateNewController(m_orbitController); break;
             case "search": Hud!.SearchBox.Focus(); break;
-            default: Window(what).Open(UiRoot, s_windowLayer); break;
+            default: FindWindow(what).Open(UiRoot, s_windowLayer); break;
         }
     }
 
@@ -192,7 +191,7 @@ public sealed class GameHost
             case "photo": m_inputMgr.DeactivateController(m_photoMode); break;
             case "space": m_inputMgr.DeactivateController(m_orbitController); break;
             case "search": Hud!.SearchBox.Blur(); break;
-            default: Window(what).Close(); break;
+            default: FindWindow(what).Close(); break;
         }
     }
 
@@ -206,7 +205,7 @@ public sealed class GameHost
     public ToolbarMenuController Menu(string menuId) =>
         m_menus.TryGetValue(menuId, out var menu) ? menu : throw new ArgumentException($"No menu '{menuId}'.");
 
-    private Window Window(string name) =>
+    private Window FindWindow(string name) =>
         m_windows.TryGetValue(name, out var window) ? window : throw new ArgumentException($"Nothing to open called '{name}'.");
 
     private ToolbarCategoryProto Category(string id, string label)
