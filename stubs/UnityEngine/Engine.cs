@@ -16,9 +16,10 @@ public class Object
 {
     public HideFlags hideFlags { get; set; }
 
-    internal bool KeptAcrossScenes { get; private set; }
-
-    public static void DontDestroyOnLoad(Object target) => target.KeptAcrossScenes = true;
+    /// <summary>The host never loads another scene, so every object already outlives scene loads.</summary>
+    public static void DontDestroyOnLoad(Object target)
+    {
+    }
 
     /// <summary>Destroys at once: each behaviour of a GameObject gets OnDestroy and leaves the frame loop.</summary>
     public static void Destroy(Object target)
