@@ -67,9 +67,10 @@ internal sealed class RuntimeBehaviour : MonoBehaviour
             m_nextDiscovery = Time.unscaledTime + 1.0f;
             DiscoverAndRegister();
         }
-        // The migration check and dispatch run every frame, even while discovery is still pending.
+        // The migration check runs every frame, even while discovery is still pending. Dispatch waits
+        // for this session's catalog: until then the catalog holds the previous session's actions.
         ControlsMigration.Tick();
-        m_dispatcher.Tick();
+        if (m_catalogReady) { m_dispatcher.Tick(); }
     }
 
     private void DiscoverAndRegister()

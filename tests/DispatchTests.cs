@@ -24,6 +24,12 @@ public class DispatchTests
         Assert.True(session.Host.Menu("Storage").IsActive);
         Assert.Contains("[game] Tool 'Build Track' activated.", session.BindAndPress(Page, "tool_build_track", "B"));
         Assert.Contains("[game] Placing 'Oak Tree'.", session.BindAndPress(Page, "tool_entity_treeoak", "O"));
+
+        // A new session's keys wait for its own catalog rather than run the last session's toolbar.
+        session.Host.Restart();
+        Assert.DoesNotContain("[game]", session.Press("LeftControl+Alpha1"));
+        session.Host.Wait(6);
+        Assert.Contains("[game] Menu 'Production' opened.", session.Press("LeftControl+Alpha1"));
     }
 
     [Fact]
