@@ -63,7 +63,7 @@ internal static class BindingCatalog
         // An unbound action can resolve to an empty string or the literal "None"; both count as no
         // shortcut rather than being shown.
         if (string.IsNullOrWhiteSpace(effective)
-            || string.Equals(effective, "None", StringComparison.OrdinalIgnoreCase))
+            || string.Equals(effective, ModConstants.Unassigned, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -185,7 +185,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            registryId ?? "nek-lite",
+            registryId ?? ModConstants.ModId,
             "menu_" + Slug(menu.Id),
             name + " Menu",
             group,
@@ -203,7 +203,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            "nek-lite",
+            ModConstants.ModId,
             "tool_build_track",
             "Build Track Tool",
             "Trains",
@@ -213,7 +213,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            "nek-lite",
+            ModConstants.ModId,
             "tool_build_track_electric",
             "Build Track (electric) Tool",
             "Trains",
@@ -226,7 +226,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            "nek-lite",
+            ModConstants.ModId,
             "tool_paint_surface",
             "Paint Surface Tool",
             "Surface",
@@ -236,7 +236,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            "nek-lite",
+            ModConstants.ModId,
             "tool_billboard_letters",
             "Billboard Letters Tool",
             "Surface",
@@ -246,7 +246,7 @@ internal static class BindingCatalog
         Add(
             output,
             ids,
-            "nek-lite",
+            ModConstants.ModId,
             "tool_remove_surface",
             "Remove Surface Tool",
             "Surface",
@@ -274,7 +274,7 @@ internal static class BindingCatalog
             Add(
                 output,
                 ids,
-                "nek-lite",
+                ModConstants.ModId,
                 "tool_entity_" + Slug(entity.ProtoId),
                 label,
                 group,
@@ -298,7 +298,7 @@ internal static class BindingCatalog
             Add(
                 output,
                 ids,
-                "nek-lite",
+                ModConstants.ModId,
                 "mor_decor_" + Slug(entity.Label),
                 entity.Label,
                 "Mor Decor",
@@ -423,7 +423,7 @@ internal static class BindingCatalog
             string mainName = PrettyMainMenuName(menu.Id, menu.Label);
             foreach (SubmenuDescriptor submenu in FilterSubmenus(menu))
             {
-                AddSubmenu(registry, output, ids, "nek-lite.submenus", menu, submenu, mainName, false);
+                AddSubmenu(registry, output, ids, ModConstants.SubmenusId, menu, submenu, mainName, false);
             }
         }
     }
@@ -499,10 +499,10 @@ internal static class BindingCatalog
 
         foreach (ModMenuPlan plan in orderedPlans)
         {
-            AddMainMenu(registry, plan.Menu, output, ids, plan.Group, "nek-lite.mod-menus", plan.UseRawNames);
+            AddMainMenu(registry, plan.Menu, output, ids, plan.Group, ModConstants.ModMenusId, plan.UseRawNames);
             foreach (SubmenuDescriptor submenu in plan.Submenus)
             {
-                AddSubmenu(registry, output, ids, "nek-lite.mod-menus", plan.Menu, submenu, plan.Group, plan.UseRawNames);
+                AddSubmenu(registry, output, ids, ModConstants.ModMenusId, plan.Menu, submenu, plan.Group, plan.UseRawNames);
             }
         }
     }

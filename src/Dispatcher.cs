@@ -73,8 +73,8 @@ internal sealed class Dispatcher : IDisposable
             try
             {
                 KbResolution? primary = KeybindFrameworkApi.Resolve(definition.RegistryId, definition.Id);
-                string primaryText = primary?.Effective ?? "None";
-                string secondaryText = KeybindFrameworkApi.GetComboSecondary(definition.RegistryId, definition.Id) ?? "None";
+                string primaryText = primary?.Effective ?? ModConstants.Unassigned;
+                string secondaryText = KeybindFrameworkApi.GetComboSecondary(definition.RegistryId, definition.Id) ?? ModConstants.Unassigned;
                 // A combo that fails to parse or resolves to "None" becomes null; bindings with
                 // neither combo are left out, so unbound actions cost nothing per frame.
                 KeyCombo? primaryCombo = KeyCombo.TryParse(primaryText, out KeyCombo primaryParsed) && primaryParsed.IsAssigned ? primaryParsed : null;

@@ -1,4 +1,5 @@
 using KeybindFramework;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -17,9 +18,9 @@ internal static class FrameworkRegistrar
 
         // Register the three pages in order: vanilla menus and tools,
         // vanilla submenus, then all detected mod menus.
-        RegisterPage("nek-lite", "Vanilla: Menus & Tools");
-        RegisterPage("nek-lite.submenus", "Vanilla: Submenus");
-        RegisterPage("nek-lite.mod-menus", "Mod: Menus & Submenus");
+        RegisterPage(ModConstants.ModId, "Vanilla: Menus & Tools");
+        RegisterPage(ModConstants.SubmenusId, "Vanilla: Submenus");
+        RegisterPage(ModConstants.ModMenusId, "Mod: Menus & Submenus");
         IsRegistered = true;
         ModLog.Info("Registered " + BindingCatalog.All.Count + " blank shortcuts across three Keybind Framework pages.");
     }
@@ -30,16 +31,16 @@ internal static class FrameworkRegistrar
         // duplicates.
         if (KeybindFrameworkApi.IsModRegistered(registryId)) { return; }
         BindingDefinition[] definitions = BindingCatalog.All
-            .Where((definition) => string.Equals(definition.RegistryId, registryId, System.StringComparison.Ordinal))
+            .Where((definition) => string.Equals(definition.RegistryId, registryId, StringComparison.Ordinal))
             .ToArray();
         var bindings = new List<KbBinding>(definitions.Length);
         foreach (BindingDefinition definition in definitions)
         {
             AddLayoutMarkersBefore(registryId, definition, bindings);
             // Every shortcut starts unbound ("None") so the pages never claim keys on their own.
-            bindings.Add(new KbBinding(definition.Id, definition.Label, KbType.Single, "None", null, definition.Group, "None", definition.Tooltip));
+            bindings.Add(new KbBinding(definition.Id, definition.Label, KbType.Single, ModConstants.Unassigned, null, definition.Group, ModConstants.Unassigned, definition.Tooltip));
         }
-        KeybindFrameworkApi.Register(registryId, displayName, bindings, "NEK Lite", false);
+        KeybindFrameworkApi.Register(registryId, displayName, bindings, ModConstants.BundleName, false);
     }
 
     /// <summary>
@@ -49,21 +50,21 @@ internal static class FrameworkRegistrar
     private static void AddLayoutMarkersBefore(string registryId, BindingDefinition definition,
         List<KbBinding> bindings)
     {
-        if (System.String.Equals(registryId, "nek-lite", System.StringComparison.Ordinal))
+        if (string.Equals(registryId, ModConstants.ModId, StringComparison.Ordinal))
         {
             if (bindings.Count == 0) { AddLayoutMarker(bindings, registryId, "toolbar_menus", "TOOLBAR MENUS"); }
-            if (System.String.Equals(definition.Group, "Trains", System.StringComparison.Ordinal))
+            if (string.Equals(definition.Group, "Trains", StringComparison.Ordinal))
             { AddLayoutMarkerOnce(bindings, registryId, "toolbar_tools", "TOOLBAR TOOLS"); }
             return;
         }
 
-        if (!System.String.Equals(registryId, "nek-lite.submenus", System.StringComparison.Ordinal)) { return; }
+        if (!string.Equals(registryId, ModConstants.SubmenusId, StringComparison.Ordinal)) { return; }
         if (bindings.Count == 0) { AddLayoutMarker(bindings, registryId, "buildings", "BUILDINGS SECTION"); }
-        if (System.String.Equals(definition.Group, "Storage", System.StringComparison.Ordinal))
+        if (string.Equals(definition.Group, "Storage", StringComparison.Ordinal))
         { AddLayoutMarkerOnce(bindings, registryId, "logistics", "LOGISTICS SECTION"); }
-        else if (System.String.Equals(definition.Group, "Trains", System.StringComparison.Ordinal))
+        else if (string.Equals(definition.Group, "Trains", StringComparison.Ordinal))
         { AddLayoutMarkerOnce(bindings, registryId, "trains", "TRAINS SECTION"); }
-        else if (System.String.Equals(definition.Group, "Terraforming", System.StringComparison.Ordinal))
+        else if (string.Equals(definition.Group, "Terraforming", StringComparison.Ordinal))
         { AddLayoutMarkerOnce(bindings, registryId, "beautification", "BEAUTIFICATION SECTION"); }
     }
 
@@ -72,15 +73,15 @@ internal static class FrameworkRegistrar
     {
         // The id comes only from registry and suffix, so each header appears at most once per
         // page.
-        string id = "__nekl_layout_" + registryId + "_" + suffix;
-        if (bindings.Any((binding) => System.String.Equals(binding.Id, id, System.StringComparison.Ordinal))) { return; }
+        string id = ModConstants.LayoutMarkerPrefix + registryId + "_" + suffix;
+        if (bindings.Any((binding) => string.Equals(binding.Id, id, StringComparison.Ordinal))) { return; }
         AddLayoutMarker(bindings, registryId, suffix, title);
     }
 
     private static void AddLayoutMarker(List<KbBinding> bindings, string registryId,
         string suffix, string title)
     {
-        bindings.Add(new KbBinding("__nekl_layout_" + registryId + "_" + suffix, title, KbType.Single,
-            "None", null, title, "None", null));
+        bindings.Add(new KbBinding(ModConstants.LayoutMarkerPrefix + registryId + "_" + suffix, title, KbType.Single,
+            ModConstants.Unassigned, null, title, ModConstants.Unassigned, null));
     }
 }

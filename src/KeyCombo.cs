@@ -26,7 +26,7 @@ internal sealed class KeyCombo
     {
         combo = new KeyCombo(Array.Empty<KeyCode>());
         // Blank input and "None" parse successfully to an unassigned combo that never fires.
-        if (string.IsNullOrWhiteSpace(serialized) || string.Equals(serialized.Trim(), "None", StringComparison.OrdinalIgnoreCase)) { return true; }
+        if (string.IsNullOrWhiteSpace(serialized) || string.Equals(serialized.Trim(), ModConstants.Unassigned, StringComparison.OrdinalIgnoreCase)) { return true; }
         var keys = new List<KeyCode>();
         foreach (string raw in serialized.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries))
         {

@@ -84,7 +84,7 @@ public sealed class NekLiteMod : IMod, IDisposable
         {
             // Only patches registered under this Harmony id are removed, leaving other mods'
             // patches on the same methods in place.
-            m_harmony.UnpatchAll("com.ralsavik.neklite.toolbar-capture");
+            m_harmony.UnpatchAll(ModConstants.HarmonyId);
             m_harmony = null;
         }
 

@@ -503,7 +503,7 @@ internal static class ToolbarCapturePatches
     private static bool OnBuildBindingPrefix(object? __2)
     {
         var id = Convert.ToString(ReflectionTools.GetMemberValue(__2, "Id")) ?? string.Empty;
-        return !id.StartsWith("__nekl_layout_", StringComparison.Ordinal);
+        return !id.StartsWith(ModConstants.LayoutMarkerPrefix, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -581,17 +581,17 @@ internal static class ToolbarCapturePatches
     /// </summary>
     private static string FirstRightGroup(string registryId)
     {
-        if (string.Equals(registryId, "nek-lite", StringComparison.Ordinal))
+        if (string.Equals(registryId, ModConstants.ModId, StringComparison.Ordinal))
         {
             return "TOOLBAR TOOLS";
         }
 
-        if (string.Equals(registryId, "nek-lite.submenus", StringComparison.Ordinal))
+        if (string.Equals(registryId, ModConstants.SubmenusId, StringComparison.Ordinal))
         {
             return "LOGISTICS SECTION";
         }
 
-        if (string.Equals(registryId, "nek-lite.mod-menus", StringComparison.Ordinal))
+        if (string.Equals(registryId, ModConstants.ModMenusId, StringComparison.Ordinal))
         {
             return BindingCatalog.ModFirstRightGroup;
         }
