@@ -52,8 +52,7 @@ internal static class ReflectionTools
             // shadows a same-named one further up.
             FieldInfo? field = type.GetField(
                 name,
-                BindingFlags.Public | BindingFlags.NonPublic
-                | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                InstanceFlags | BindingFlags.DeclaredOnly);
             // At each level a field wins over a property with the same name.
             if (field is not null)
             {
@@ -62,8 +61,7 @@ internal static class ReflectionTools
 
             // Indexers are skipped because they cannot be read without arguments.
             PropertyInfo? property = type.GetProperties(
-                    BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    InstanceFlags | BindingFlags.DeclaredOnly)
                 .FirstOrDefault(candidate => string.Equals(
                     candidate.Name,
                     name,
@@ -90,8 +88,7 @@ internal static class ReflectionTools
         {
             FieldInfo? field = type.GetField(
                 name,
-                BindingFlags.Public | BindingFlags.NonPublic
-                | BindingFlags.Static);
+                StaticFlags);
             if (field is not null)
             {
                 return field.GetValue(null);
@@ -118,8 +115,7 @@ internal static class ReflectionTools
         {
             FieldInfo? field = type.GetField(
                 name,
-                BindingFlags.Public | BindingFlags.NonPublic
-                | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                InstanceFlags | BindingFlags.DeclaredOnly);
             if (field is not null)
             {
                 // Activator.CreateInstance on a value type yields its default, the same as
@@ -211,9 +207,7 @@ internal static class ReflectionTools
     {
         // A caller passing null for the params array is treated as zero arguments.
         object?[] safeArgs = args ?? Array.Empty<object?>();
-        foreach (MethodInfo method in type.GetMethods(
-                     BindingFlags.Public | BindingFlags.NonPublic
-                     | BindingFlags.Instance))
+        foreach (MethodInfo method in type.GetMethods(InstanceFlags))
         {
             if (!string.Equals(method.Name, name, StringComparison.Ordinal))
             {
@@ -321,8 +315,7 @@ internal static class ReflectionTools
         while (type is not null)
         {
             PropertyInfo? property = type.GetProperties(
-                    BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    InstanceFlags | BindingFlags.DeclaredOnly)
                 .FirstOrDefault(candidate => candidate.Name == name
                     && candidate.CanRead
                     && candidate.GetIndexParameters().Length == indexParameterCount);
@@ -344,8 +337,7 @@ internal static class ReflectionTools
         while (type is not null)
         {
             PropertyInfo? indexer = type.GetProperties(
-                    BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    InstanceFlags | BindingFlags.DeclaredOnly)
                 .FirstOrDefault(candidate =>
                 {
                     ParameterInfo[] parameters = candidate.GetIndexParameters();
@@ -360,8 +352,7 @@ internal static class ReflectionTools
             }
 
             indexer = type.GetProperties(
-                    BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    InstanceFlags | BindingFlags.DeclaredOnly)
                 .FirstOrDefault(candidate =>
                 {
                     ParameterInfo[] parameters = candidate.GetIndexParameters();
