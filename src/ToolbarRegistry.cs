@@ -228,8 +228,7 @@ namespace NekLite
                 return false;
             }
 
-            object ignored;
-            return ReflectionTools.TryInvoke(controller, "OnCategoryClick", out ignored, category);
+            return ReflectionTools.TryInvoke(controller, "OnCategoryClick", out _, category);
         }
 
         public bool ActivatePaintSurface()
@@ -302,9 +301,9 @@ namespace NekLite
             object[] items = m_toolbarItems.ToArray();
             // Walks newest captures first; an item in the requested submenu wins, otherwise the
             // newest item with the same proto is used.
-            for (int x = items.Length - 1; x >= 0; x--)
+            for (int i = items.Length - 1; i >= 0; i--)
             {
-                object item = items[x];
+                object item = items[i];
                 if (!string.Equals(ReflectionTools.GetProtoId(ToolbarItemProto(item)), protoId, StringComparison.Ordinal))
                 {
                     continue;
@@ -340,8 +339,7 @@ namespace NekLite
                     ReflectionTools.TryResetMemberValue(m_toolbarMenu, "m_selectedItemView");
                 }
 
-                object ignored;
-                bool handled = ReflectionTools.TryInvoke(m_toolbarMenu, "OnItemClick", out ignored, target, false);
+                bool handled = ReflectionTools.TryInvoke(m_toolbarMenu, "OnItemClick", out _, target, false);
                 // Non-planter items report the OnItemClick result directly; planters are also
                 // checked for a live placer.
                 if (!isTreePlanter || IsTreePlacerActive(target))
@@ -351,9 +349,9 @@ namespace NekLite
 
                 // The planter's placer stayed inactive after the menu click, so
                 // fall back to the item's own TryActivate path.
-                bool activated = ReflectionTools.TryInvoke(target, "TryActivate", out ignored, new Action(() => { }));
+                bool activated = ReflectionTools.TryInvoke(target, "TryActivate", out object activationResult, new Action(() => { }));
                 // Succeeds only if TryActivate both ran and returned true.
-                return activated && ignored is bool && (bool)ignored;
+                return activated && activationResult is true;
             }
             catch (TargetInvocationException exception)
             {
@@ -454,8 +452,7 @@ namespace NekLite
                 string controllerType = controller?.GetType().FullName;
                 if (!string.IsNullOrWhiteSpace(controllerType))
                 {
-                    List<object> items;
-                    if (!m_controllerItems.TryGetValue(controllerType, out items))
+                    if (!m_controllerItems.TryGetValue(controllerType, out List<object> items))
                     {
                         items = new List<object>();
                         m_controllerItems[controllerType] = items;
@@ -475,8 +472,7 @@ namespace NekLite
 
         private bool ActivateControllerItem(string menuName, string controllerType)
         {
-            List<object> items;
-            if (m_controllerItems.TryGetValue(controllerType, out items) && ActivateNewestItem(menuName, items))
+            if (m_controllerItems.TryGetValue(controllerType, out List<object> items) && ActivateNewestItem(menuName, items))
             {
                 return true;
             }
@@ -520,8 +516,7 @@ namespace NekLite
 
                 try
                 {
-                    object ignored;
-                    if (ReflectionTools.TryInvoke(m_toolbarMenu, "OnItemClick", out ignored, item, false))
+                    if (ReflectionTools.TryInvoke(m_toolbarMenu, "OnItemClick", out _, item, false))
                     {
                         return true;
                     }
@@ -550,8 +545,7 @@ namespace NekLite
             {
                 try
                 {
-                    object ignored;
-                    ReflectionTools.TryInvoke(item, "UpdateUnlocked", out ignored, m_unlockedProtos);
+                    ReflectionTools.TryInvoke(item, "UpdateUnlocked", out _, m_unlockedProtos);
                 }
                 catch
                 {
@@ -589,9 +583,8 @@ namespace NekLite
                 Refresh();
             }
 
-            object ignored;
             return m_inputManager != null
-                && ReflectionTools.TryInvokeAs(m_inputManager, UnityInputManagerType, method, out ignored, controller);
+                && ReflectionTools.TryInvokeAs(m_inputManager, UnityInputManagerType, method, out _, controller);
         }
 
         private object FindMenu(string id)
@@ -621,10 +614,9 @@ namespace NekLite
         {
             foreach (string typeName in s_toolbarCategoryTypeNames)
             {
-                Type type;
                 // Type lookups are cached, including a failed lookup, so each type name is
                 // searched only once.
-                if (!m_categoryTypes.TryGetValue(typeName, out type))
+                if (!m_categoryTypes.TryGetValue(typeName, out Type type))
                 {
                     type = ReflectionTools.FindType(typeName);
                     m_categoryTypes[typeName] = type;
@@ -658,7 +650,7 @@ namespace NekLite
                     // Missing or non-int Order sorts as 100; the same default as
                     // ReadToolbarItemOrder, but long or other numeric types are not converted
                     // here.
-                    return order is int ? (int)order : 100;
+                    return order is int value ? value : 100;
                 })
                 .ToList();
         }
@@ -802,11 +794,9 @@ namespace NekLite
 
                 try
                 {
-                    object valueObj;
-                    if (ReflectionTools.TryInvoke(toolbarItem, "CanUnlock", out valueObj, category)
-                        && valueObj is bool)
+                    if (ReflectionTools.TryInvoke(toolbarItem, "CanUnlock", out object result, category)
+                        && result is bool canUnlock)
                     {
-                        bool canUnlock = (bool)valueObj;
                         if (canUnlock)
                         {
                             return true;
@@ -936,8 +926,7 @@ namespace NekLite
                 return string.Empty;
             }
 
-            string text = value as string;
-            if (text != null)
+            if (value is string text)
             {
                 return text.Trim();
             }
@@ -945,9 +934,7 @@ namespace NekLite
             // Localized text objects wrap the rendered value in one of these members.
             foreach (string member in new[] { "Value", "Text", "Raw", "Original" })
             {
-                object memberValue = ReflectionTools.GetMemberValue(value, member);
-                string memberText = memberValue as string;
-                if (memberText != null && !string.IsNullOrWhiteSpace(memberText))
+                if (ReflectionTools.GetMemberValue(value, member) is string memberText && !string.IsNullOrWhiteSpace(memberText))
                 {
                     return memberText.Trim();
                 }
@@ -1069,7 +1056,7 @@ namespace NekLite
         private static bool ReadBool(object instance, string member)
         {
             object value = ReflectionTools.GetMemberValue(instance, member);
-            return value is bool && (bool)value;
+            return value is true;
         }
 
         private static void AddUnique(List<object> list, object value)
